@@ -1,0 +1,50 @@
+-- The Oracle tables the program reads and writes, with the one row each that its scalar reads need
+-- and the analysis database template. Oracle DDL, run by MariaDB in Oracle mode in the user's schema:
+--   mariadb -u GALNO -pgalno GALNO < sql/schema.sql
+SET sql_mode=ORACLE;
+
+DROP TABLE IF EXISTS tZE_AnlyOlapAmoObjects, tZE_AnlyCaptions, tPA_SysParamSys, tZE_AnlyParameters,
+                     tZE_AnlyOlapDimExclude, tZE_AnlyOlapCustMeasures, tZE_AnlyOlapCustObjects;
+
+CREATE TABLE tZE_AnlyOlapAmoObjects (anCode NUMBER(9) PRIMARY KEY, acDataBaseName VARCHAR2(100), acDataBaseData BLOB);
+CREATE TABLE tZE_AnlyCaptions (acVarName VARCHAR2(50), acLangId VARCHAR2(10), acCaption VARCHAR2(200));
+CREATE TABLE tPA_SysParamSys (acLocalization VARCHAR2(10));
+CREATE TABLE tZE_AnlyParameters (acOLAPProcessCustom CHAR(1), anClassif NUMBER(9));
+CREATE TABLE tZE_AnlyOlapDimExclude (acServerName VARCHAR2(200), acDataBaseName VARCHAR2(100), acCubeName VARCHAR2(100),
+                                     acDimensionName VARCHAR2(100), acExclude CHAR(1));
+CREATE TABLE tZE_AnlyOlapCustMeasures (anId NUMBER(9), acDataBaseName VARCHAR2(100), acCubeName VARCHAR2(100),
+                                       acMeasureName VARCHAR2(100));
+CREATE TABLE tZE_AnlyOlapCustObjects (anId NUMBER(9), acDataBaseName VARCHAR2(100), acCubeName VARCHAR2(100),
+                                      acDimensionID VARCHAR2(100), acDimensionName VARCHAR2(100), acLevelName VARCHAR2(100),
+                                      acLevelSource VARCHAR2(100), acTableName VARCHAR2(100), acColumnName VARCHAR2(100));
+
+INSERT INTO tPA_SysParamSys (acLocalization) VALUES ('EN');
+INSERT INTO tZE_AnlyParameters (acOLAPProcessCustom, anClassif) VALUES ('0', 0);
+
+INSERT INTO tZE_AnlyCaptions (acVarName, acLangId, acCaption) VALUES ('dmTime', 'EN', 'Time');
+INSERT INTO tZE_AnlyCaptions (acVarName, acLangId, acCaption) VALUES ('dmItem', 'EN', 'Item');
+INSERT INTO tZE_AnlyCaptions (acVarName, acLangId, acCaption) VALUES ('dmPartner', 'EN', 'Partner');
+INSERT INTO tZE_AnlyCaptions (acVarName, acLangId, acCaption) VALUES ('dmWarehouse', 'EN', 'Warehouse');
+
+-- The template: ZenrilinOlapDefaultMSORA is replaced by the analysis database's name, TELBEVIADEMO55
+-- by the schema and each dm… placeholder by its caption.
+INSERT INTO tZE_AnlyOlapAmoObjects (anCode, acDataBaseName, acDataBaseData) VALUES (1, 'ZenrilinOlapDefaultMSORA', '
+<Create xmlns="http://schemas.microsoft.com/analysisservices/2003/engine"><ObjectDefinition>
+<Database xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance"><ID>ZenrilinOlapDefaultMSORA</ID><Name>ZenrilinOlapDefaultMSORA</Name>
+<DataSources><DataSource xsi:type="RelationalDataSource"><ID>ZenrilinOlapDefaultMSORA</ID><Name>ZenrilinOlapDefaultMSORA</Name><ConnectionString/></DataSource></DataSources>
+<Dimensions>
+<Dimension><ID>dmTime</ID><Name>dmTime</Name><Attributes><Attribute><ID>Year</ID><Name>Year</Name><NameColumn><DataType>WChar</DataType><Source xsi:type="ColumnBinding"><TableID>TELBEVIADEMO55_vZE_Time</TableID><ColumnID>anYear</ColumnID></Source></NameColumn></Attribute><Attribute><ID>Month</ID><Name>Month</Name><NameColumn><DataType>WChar</DataType><Source xsi:type="ColumnBinding"><TableID>TELBEVIADEMO55_vZE_Time</TableID><ColumnID>acMonth</ColumnID></Source></NameColumn></Attribute></Attributes><Hierarchies><Hierarchy><ID>Calendar</ID><Name>Calendar</Name><Levels><Level><ID>Year</ID><Name>Year</Name><SourceAttributeID>Year</SourceAttributeID></Level><Level><ID>Month</ID><Name>Month</Name><SourceAttributeID>Month</SourceAttributeID></Level></Levels></Hierarchy></Hierarchies></Dimension>
+<Dimension><ID>dmItem</ID><Name>dmItem</Name><Attributes><Attribute><ID>Item</ID><Name>Item</Name><NameColumn><DataType>WChar</DataType><Source xsi:type="ColumnBinding"><TableID>TELBEVIADEMO55_vZE_Item</TableID><ColumnID>acName</ColumnID></Source></NameColumn></Attribute></Attributes><Hierarchies><Hierarchy><ID>Items</ID><Name>Items</Name><Levels><Level><ID>Item</ID><Name>Item</Name><SourceAttributeID>Item</SourceAttributeID></Level></Levels></Hierarchy></Hierarchies></Dimension>
+<Dimension><ID>dmPartner</ID><Name>dmPartner</Name><Attributes><Attribute><ID>Partner</ID><Name>Partner</Name><NameColumn><DataType>WChar</DataType><Source xsi:type="ColumnBinding"><TableID>TELBEVIADEMO55_vZE_Partner</TableID><ColumnID>acName</ColumnID></Source></NameColumn></Attribute></Attributes><Hierarchies><Hierarchy><ID>Partners</ID><Name>Partners</Name><Levels><Level><ID>Partner</ID><Name>Partner</Name><SourceAttributeID>Partner</SourceAttributeID></Level></Levels></Hierarchy></Hierarchies></Dimension>
+<Dimension><ID>dmWarehouse</ID><Name>dmWarehouse</Name><Attributes><Attribute><ID>Warehouse</ID><Name>Warehouse</Name><NameColumn><DataType>WChar</DataType><Source xsi:type="ColumnBinding"><TableID>TELBEVIADEMO55_vZE_Warehouse</TableID><ColumnID>acName</ColumnID></Source></NameColumn></Attribute></Attributes><Hierarchies><Hierarchy><ID>Warehouses</ID><Name>Warehouses</Name><Levels><Level><ID>Warehouse</ID><Name>Warehouse</Name><SourceAttributeID>Warehouse</SourceAttributeID></Level></Levels></Hierarchy></Hierarchies></Dimension>
+</Dimensions><Cubes>
+<Cube><ID>Purchase</ID><Name>Purchase</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmPartner</ID><Name>dmPartner</Name><DimensionID>dmPartner</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>Purchase</ID><Name>Purchase</Name><Measures><Measure><ID>PurchaseValue</ID><Name>Purchase value</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>Purchase2</ID><Name>Purchase2</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmPartner</ID><Name>dmPartner</Name><DimensionID>dmPartner</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>Purchase2</ID><Name>Purchase2</Name><Measures><Measure><ID>Purchase2Value</ID><Name>Purchase value</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>PurchaseS</ID><Name>PurchaseS</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmPartner</ID><Name>dmPartner</Name><DimensionID>dmPartner</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>PurchaseS</ID><Name>PurchaseS</Name><Measures><Measure><ID>PurchaseSValue</ID><Name>Purchase value</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>Sales</ID><Name>Sales</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmPartner</ID><Name>dmPartner</Name><DimensionID>dmPartner</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>Sales</ID><Name>Sales</Name><Measures><Measure><ID>SalesValue</ID><Name>Sales value</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>Sales2</ID><Name>Sales2</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmPartner</ID><Name>dmPartner</Name><DimensionID>dmPartner</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>Sales2</ID><Name>Sales2</Name><Measures><Measure><ID>Sales2Value</ID><Name>Sales value</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>SalesS</ID><Name>SalesS</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmPartner</ID><Name>dmPartner</Name><DimensionID>dmPartner</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>SalesS</ID><Name>SalesS</Name><Measures><Measure><ID>SalesSValue</ID><Name>Sales value</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>Stock</ID><Name>Stock</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmWarehouse</ID><Name>dmWarehouse</Name><DimensionID>dmWarehouse</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>Stock</ID><Name>Stock</Name><Measures><Measure><ID>StockValue</ID><Name>Stock quantity</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>Stock2</ID><Name>Stock2</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmWarehouse</ID><Name>dmWarehouse</Name><DimensionID>dmWarehouse</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>Stock2</ID><Name>Stock2</Name><Measures><Measure><ID>Stock2Value</ID><Name>Stock quantity</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+<Cube><ID>StockS</ID><Name>StockS</Name><Dimensions><Dimension><ID>dmTime</ID><Name>dmTime</Name><DimensionID>dmTime</DimensionID></Dimension><Dimension><ID>dmItem</ID><Name>dmItem</Name><DimensionID>dmItem</DimensionID></Dimension><Dimension><ID>dmWarehouse</ID><Name>dmWarehouse</Name><DimensionID>dmWarehouse</DimensionID></Dimension></Dimensions><MeasureGroups><MeasureGroup><ID>StockS</ID><Name>StockS</Name><Measures><Measure><ID>StockSValue</ID><Name>Stock quantity</Name></Measure></Measures></MeasureGroup></MeasureGroups></Cube>
+</Cubes></Database></ObjectDefinition></Create>');
