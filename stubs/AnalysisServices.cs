@@ -11,7 +11,7 @@ using System.Xml;
 
 namespace Microsoft.AnalysisServices
 {
-    public enum DropOptions { Default = 0, IgnoreFailures = 2 }
+    public enum DropOptions { IgnoreFailures = 2 }
 
     public class ModelComponent
     {
