@@ -402,26 +402,28 @@ namespace Microsoft.AnalysisServices.AdomdClient
             {
                 XmlDocument doc = new XmlDocument();
                 doc.AppendChild(doc.ImportNode(root["ObjectDefinition", ModelComponent.Ns]["Database", ModelComponent.Ns], true));
-                string file = Path.Combine(folder, doc.DocumentElement["ID", ModelComponent.Ns].InnerText + ".xml");
-                if (File.Exists(file)) throw new InvalidOperationException("The database '" + doc.DocumentElement["ID", ModelComponent.Ns].InnerText + "' already exists.");
-                doc.Save(file);
+                string created = doc.DocumentElement["ID", ModelComponent.Ns].InnerText;
+                if (File.Exists(Path.Combine(folder, created + ".xml"))) throw new InvalidOperationException("The database '" + created + "' already exists.");
+                doc.Save(Path.Combine(folder, created + ".xml"));
                 return 1;
             }
 
             XmlElement target = root["Object", ModelComponent.Ns];
             string id = target["DatabaseID", ModelComponent.Ns].InnerText;
-            if (!File.Exists(Path.Combine(folder, id + ".xml"))) throw new InvalidOperationException("The database with the ID of '" + id + "' does not exist.");
-            Database db = Database.Load(folder, id, null);
+            string file = Path.Combine(folder, id + ".xml");
+            string cubeId = target["CubeID", ModelComponent.Ns] == null ? null : target["CubeID", ModelComponent.Ns].InnerText;
+            if (!File.Exists(file)) throw new InvalidOperationException("The database with the ID of '" + id + "' does not exist.");
 
-            if (root.LocalName == "Delete" && target["CubeID", ModelComponent.Ns] == null)
+            if (root.LocalName == "Delete" && cubeId == null)
             {
-                File.Delete(Path.Combine(folder, id + ".xml"));
+                File.Delete(file);
                 return 1;
             }
+            Database db = Database.Load(folder, id, null);
             if (root.LocalName == "Delete")
             {
-                Cube cube = db.Cubes.Find(item => item.ID == target["CubeID", ModelComponent.Ns].InnerText);
-                if (cube == null) throw new InvalidOperationException("The cube with the ID of '" + target["CubeID", ModelComponent.Ns].InnerText + "' does not exist.");
+                Cube cube = db.Cubes.Find(item => item.ID == cubeId);
+                if (cube == null) throw new InvalidOperationException("The cube with the ID of '" + cubeId + "' does not exist.");
                 cube.Element.ParentNode.RemoveChild(cube.Element);
             }
             else if (root.LocalName == "Process")

@@ -17,6 +17,7 @@ namespace GalnoTro.Tests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         const string Oracle = "localhost:3306:XE";
+        const string MariaDb = "Server=localhost;User ID=GALNO;Password=galno;Database=GALNO";
         readonly string server = Path.Combine(Path.GetTempPath(), "ana-" + Guid.NewGuid().ToString("N"));
 
         public JobTests()
@@ -27,7 +28,7 @@ namespace GalnoTro.Tests
 
         static void Sql(string text)
         {
-            using (MySqlConnection conn = new MySqlConnection("Server=localhost;User ID=GALNO;Password=galno;Database=GALNO"))
+            using (MySqlConnection conn = new MySqlConnection(MariaDb))
             {
                 conn.Open();
                 new MySqlCommand("SET sql_mode=ORACLE; " + text, conn).ExecuteNonQuery();
@@ -36,7 +37,7 @@ namespace GalnoTro.Tests
 
         static string[] Column(string query)
         {
-            using (MySqlConnection conn = new MySqlConnection("Server=localhost;User ID=GALNO;Password=galno;Database=GALNO"))
+            using (MySqlConnection conn = new MySqlConnection(MariaDb))
             {
                 conn.Open();
                 MySqlDataReader reader = new MySqlCommand(query, conn).ExecuteReader();
