@@ -217,7 +217,11 @@ namespace GalnoTro
                 {
                     try
                     {
-                        if (vADOMDconn != null) vADOMDconn = null;
+                        if (vADOMDconn != null)
+                        {
+                            vADOMDconn.Close();
+                            vADOMDconn = null;
+                        }
 
                         vConnstringOLAP = "Provider=MSOLAP.3;Data Source=" + vServerAna + ";Integrated Security=SSPI";
 
@@ -290,9 +294,10 @@ namespace GalnoTro
                 if (vOraConn != null) vOraConn.Close();
                 vOraConn = new OracleConnection(vConnStringSQL);
                 vOraConn.Open();
+                vOraSchemaChanged = false;
 
-                // The ALTER SESSION runs only on the first successful connect, and the flag is
-                // never reset.
+                // The ALTER SESSION runs on each new session, as a new session starts in the
+                // user's own schema.
                 if (!vOraSchemaChanged)
                 {
                     // Oracle cannot bind an identifier, so the schema name is concatenated into
@@ -330,7 +335,8 @@ namespace GalnoTro
         Database GetOlapDatabase()
         {
             // Every call opens a new AMO Server connection, and callers close it through the
-            // returned database's Parent. null means no database with that name exists.
+            // returned database's Parent. null means no database with that name exists, and the
+            // connection is then closed here.
             Microsoft.AnalysisServices.Server ziceSrvr = new Microsoft.AnalysisServices.Server();
             ziceSrvr.Connect("Data Source=" + vServerAna);
 
@@ -343,11 +349,13 @@ namespace GalnoTro
                 }
                 else
                 {
+                    ziceSrvr.Disconnect();
                     return null;
                 }
             }
             else
             {
+                ziceSrvr.Disconnect();
                 return null;
             }
         }
@@ -572,6 +580,7 @@ namespace GalnoTro
 
                                     if (myDb != null)
                                     {
+                                        myDb.Parent.Disconnect();
                                         myOlapCommand.CommandType = System.Data.CommandType.Text;
                                         // An XMLA Create does not replace an existing database, so
                                         // the old one is dropped first. Both commands go through
@@ -587,8 +596,9 @@ namespace GalnoTro
                                 }
                                 finally
                                 {
-                                    // vADOMDconn is dropped here, and later steps open their own
-                                    // connection through ConnectA.
+                                    // vADOMDconn is closed and dropped here, and later steps open
+                                    // their own connection through ConnectA.
+                                    vADOMDconn.Close();
                                     vADOMDconn = null;
                                 }
                             }
@@ -643,7 +653,7 @@ namespace GalnoTro
                         schemaObject.MyRoleDesc = aRole.Description;
 
                         // The old database's AMO objects are stored as they are.
-                        // LoadSecurityCollection attaches these same objects to the new database
+                        // LoadSecurityCollection attaches copies of them to the new database
                         // after resetting their RoleID.
                         schemaObject.MyRoleMemberCollection = aRole.Members;
 
@@ -739,23 +749,22 @@ namespace GalnoTro
                         Microsoft.AnalysisServices.Role aRole = new Microsoft.AnalysisServices.Role(roleList[i].MyRoleName, roleList[i].MyRoleId);
                         
                         myDatabase.Roles.Add(aRole);
+                        aRole.Description = roleList[i].MyRoleDesc;
                         aRole.Update();
 
-                        aRole.Description = roleList[i].MyRoleDesc;
-                        
                         foreach (Microsoft.AnalysisServices.RoleMember member in roleList[i].MyRoleMemberCollection)
                         {
-                            aRole.Members.Add(member);
+                            aRole.Members.Add(member.Clone());
                             aRole.Update();
                         }
 
                         if (roleList[i].MyDatabasePermission != null)
                         {
-                            Microsoft.AnalysisServices.DatabasePermission aDatabasePermissionFix = roleList[i].MyDatabasePermission;
+                            Microsoft.AnalysisServices.DatabasePermission aDatabasePermissionFix = roleList[i].MyDatabasePermission.Clone();
 
-                            // The saved permission object comes from the dropped database. Its
-                            // RoleID is set to the recreated role's ID before it is attached to
-                            // the new parent.
+                            // The saved permission object still belongs to the dropped database,
+                            // so a copy of it is attached to the new parent, its RoleID set to the
+                            // recreated role's ID.
                             aDatabasePermissionFix.RoleID = roleList[i].MyRoleId;
 
                             myDatabase.DatabasePermissions.Add(aDatabasePermissionFix);
@@ -766,7 +775,7 @@ namespace GalnoTro
                         {
                             if (roleList[i].MyDataSourcePermission != null)
                             {
-                                Microsoft.AnalysisServices.DataSourcePermission tmpDataSourcePermission = roleList[i].MyDataSourcePermission;
+                                Microsoft.AnalysisServices.DataSourcePermission tmpDataSourcePermission = roleList[i].MyDataSourcePermission.Clone();
 
                                 tmpDataSourcePermission.RoleID = roleList[i].MyRoleId;
 
@@ -782,7 +791,7 @@ namespace GalnoTro
                                // differs in the rebuilt database gets no saved permission.
                                if (roleList[i].myListCubePermissionColletion.ContainsKey(aCube.Name))
                                 {
-                                    Microsoft.AnalysisServices.CubePermission tmpCubePermission = roleList[i].myListCubePermissionColletion[aCube.Name];
+                                    Microsoft.AnalysisServices.CubePermission tmpCubePermission = roleList[i].myListCubePermissionColletion[aCube.Name].Clone();
 
                                     tmpCubePermission.RoleID = roleList[i].MyRoleId;
 
@@ -795,11 +804,13 @@ namespace GalnoTro
                                     for (int k = 0; k < roleList[i].myListDimensionPermission.Count; k++)
                                     {
                                         // The match uses the cube name and cube-dimension name
-                                        // recorded in SaveSecurityCollection.
+                                        // recorded in SaveSecurityCollection. A dimension used by
+                                        // several cubes gets the permission from the first of them.
                                         if ((roleList[i].myListDimensionPermission[k].MyCubeNameName == aCube.Name) &&
-                                            (roleList[i].myListDimensionPermission[k].MyDimensionName == aDimension.Name))
+                                            (roleList[i].myListDimensionPermission[k].MyDimensionName == aDimension.Name) &&
+                                            (aDimension.Dimension.DimensionPermissions.FindByRole(aRole.ID) == null))
                                         {
-                                            Microsoft.AnalysisServices.DimensionPermission tmpDimensionPermission = roleList[i].myListDimensionPermission[k].MyDimensionPermission;
+                                            Microsoft.AnalysisServices.DimensionPermission tmpDimensionPermission = roleList[i].myListDimensionPermission[k].MyDimensionPermission.Clone();
                                             tmpDimensionPermission.RoleID = aRole.ID;
 
                                             aDimension.Dimension.DimensionPermissions.Add(tmpDimensionPermission);
@@ -887,7 +898,7 @@ namespace GalnoTro
                 myCmd.Parameters.Add(":var", aVariable);
                 myCmd.Prepare();
 
-                tmpStr = (string)myCmd.ExecuteScalar();
+                tmpStr = myCmd.ExecuteScalar() as string;
 
                 if (!string.IsNullOrEmpty(tmpStr))
                     responseVar = tmpStr;
@@ -907,6 +918,7 @@ namespace GalnoTro
 
             string xmlAnalysisProcess;
             AdomdCommand myOlapCommand;
+            Database myDatabase;
             if (ConnectA(true))
             {
                 if (vADOMDconn.State == System.Data.ConnectionState.Open)
@@ -920,8 +932,10 @@ namespace GalnoTro
                         RemoveDimensions();
                     }
 
-                    if (GetOlapDatabase() != null)
+                    myDatabase = GetOlapDatabase();
+                    if (myDatabase != null)
                     {
+                        myDatabase.Parent.Disconnect();
                         try
                         {
                             // ProcessFull covers the whole database. Writeback tables that already
@@ -1283,7 +1297,7 @@ namespace GalnoTro
 
                                 if (anDim != null)
                                 {
-                                    myDim = myDatabase.Dimensions.FindByName(dimId);
+                                    myDim = myDatabase.Dimensions.Find(dimId);
 
                                     if (myDim != null)
                                     {
@@ -1295,6 +1309,8 @@ namespace GalnoTro
                             }
                         }
                     }
+
+                    myRdr.Close();
 
                     theServer = myDatabase.Parent;
                     theServer.Disconnect();

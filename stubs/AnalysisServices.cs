@@ -50,6 +50,12 @@ namespace Microsoft.AnalysisServices
         {
             Db.Save();
         }
+
+        // A copy that belongs to no collection.
+        internal T Copy<T>() where T : ModelComponent, new()
+        {
+            return new T { Element = (XmlElement)Element.CloneNode(true) };
+        }
     }
 
     /// <summary>The child elements of one container element, e.g. Database/Cubes.</summary>
@@ -75,21 +81,25 @@ namespace Microsoft.AnalysisServices
             return FindIndex(item => item.ID == id);
         }
 
+        public T Find(string id)
+        {
+            return Find(item => item.ID == id);
+        }
+
         public T FindByName(string name)
         {
             return Find(item => item.Name == name);
         }
 
-        // The object's element is copied in, also from another database; one with the same ID takes
-        // the place of the one there. The object then stands for the copy.
+        // An object that is already in a collection, or whose ID is already in this one, is refused.
+        // Else its element is copied in, and the object then stands for the copy.
         public new void Add(T item)
         {
+            if (item.Element.ParentNode != null) throw new ArgumentException("The object is already in a collection.");
+            if (item.ID != null && IndexOf(item.ID) >= 0) throw new ArgumentException("The ID '" + item.ID + "' is already in the collection.");
             XmlElement items = owner[container, ModelComponent.Ns]
                             ?? (XmlElement)owner.AppendChild(owner.OwnerDocument.CreateElement(container, ModelComponent.Ns));
-            XmlElement copy = (XmlElement)owner.OwnerDocument.ImportNode(item.Element, true);
-            int same = item.ID == null ? -1 : IndexOf(item.ID);
-            if (same < 0) items.AppendChild(copy);
-            else items.ReplaceChild(copy, this[same].Element);
+            XmlElement copy = (XmlElement)items.AppendChild(owner.OwnerDocument.ImportNode(item.Element, true));
             item.Element = copy;
             item.Db = db;
             base.Add(item);
@@ -210,7 +220,10 @@ namespace Microsoft.AnalysisServices
         public RoleMemberCollection Members { get { return new RoleMemberCollection(Element, Db); } }
     }
 
-    public class RoleMember : ModelComponent { }
+    public class RoleMember : ModelComponent
+    {
+        public RoleMember Clone() { return Copy<RoleMember>(); }
+    }
 
     public class Permission : ModelComponent
     {
@@ -224,11 +237,23 @@ namespace Microsoft.AnalysisServices
     public class DatabasePermission : Permission
     {
         public bool Administer { get { return Get("Administer") == "true"; } }
+        public DatabasePermission Clone() { return Copy<DatabasePermission>(); }
     }
 
-    public class DataSourcePermission : Permission { }
-    public class CubePermission : Permission { }
-    public class DimensionPermission : Permission { }
+    public class DataSourcePermission : Permission
+    {
+        public DataSourcePermission Clone() { return Copy<DataSourcePermission>(); }
+    }
+
+    public class CubePermission : Permission
+    {
+        public CubePermission Clone() { return Copy<CubePermission>(); }
+    }
+
+    public class DimensionPermission : Permission
+    {
+        public DimensionPermission Clone() { return Copy<DimensionPermission>(); }
+    }
 
     public class DataSource : ModelComponent
     {
@@ -370,6 +395,11 @@ namespace Microsoft.AnalysisServices.AdomdClient
         }
 
         public ConnectionState State { get; private set; }
+
+        public void Close()
+        {
+            State = ConnectionState.Closed;
+        }
 
         // Analysis Services 2008 R2.
         public string ServerVersion { get { return "10.50.6000.34"; } }

@@ -115,5 +115,10 @@ namespace Oracle.DataAccess.Client
         {
             get { return reader[name]; }
         }
+
+        public void Close()
+        {
+            reader.Close();
+        }
     }
 }

@@ -11,7 +11,8 @@ namespace GalnoTro.Tests
     /// <summary>
     /// Each job runs from the program's real start: the caller stand-in starts GalnoTro.exe under
     /// mono and posts the requests; the schema comes from sql/schema.sql and the analysis server is
-    /// a new folder. Needs the MariaDB user and schema GALNO of the README and an X display.
+    /// a new folder. Needs the MariaDB user and schema GALNO of the README, its schema OTHER and an
+    /// X display.
     /// </summary>
     public class JobTests
     {
@@ -130,6 +131,15 @@ namespace GalnoTro.Tests
             Assert.Equal(9, Texts("//t:Cube").Length);
             Assert.Equal(new[] { "Provider=OraOLEDB.Oracle.1;Persist Security Info=True;Data Source=localhost:3306/XE;User ID=GALNO;Password=<password>" },
                          Texts("//t:DataSource/t:ConnectionString"));
+
+            // Every session reads the chosen schema, not the user's own.
+            Sql("USE OTHER; " + File.ReadAllText(Path.Combine(Root, "sql", "schema.sql")) + " USE GALNO; DELETE FROM tZE_AnlyOlapAmoObjects;");
+            Assert.Equal("ZE_MAKECOMMUNICATION\nZE_ENDCREATING\n", Run(server, "SALES", "OTHER", "galno", "ZE_STARTCREATING"));
+
+            // A caption that is NULL gives No_translation.
+            Sql("USE OTHER; UPDATE tZE_AnlyCaptions SET acCaption = NULL WHERE acVarName = 'dmTime'; USE GALNO;");
+            Assert.Equal("ZE_MAKECOMMUNICATION\nZE_ENDCREATING\n", Run(server, "SALES", "OTHER", "galno", "ZE_STARTCREATING"));
+            Assert.Equal(new[] { "No_translation", "Item", "Partner", "Warehouse" }, Texts("/t:Database/t:Dimensions/t:Dimension/t:Name"));
         }
 
         [Fact]
