@@ -17,6 +17,7 @@ namespace GalnoTro.Tests
     public class JobTests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+        static readonly string Schema = File.ReadAllText(Path.Combine(Root, "sql", "schema.sql"));
         const string Oracle = "localhost:3306:XE";
         const string MariaDb = "Server=localhost;User ID=GALNO;Password=galno;Database=GALNO";
         readonly string server = Path.Combine(Path.GetTempPath(), "ana-" + Guid.NewGuid().ToString("N"));
@@ -24,7 +25,7 @@ namespace GalnoTro.Tests
         public JobTests()
         {
             Directory.CreateDirectory(server);
-            Sql(File.ReadAllText(Path.Combine(Root, "sql", "schema.sql")));
+            Sql(Schema);
         }
 
         static void Sql(string text)
@@ -133,7 +134,7 @@ namespace GalnoTro.Tests
                          Texts("//t:DataSource/t:ConnectionString"));
 
             // Every session reads the chosen schema, not the user's own.
-            Sql("USE OTHER; " + File.ReadAllText(Path.Combine(Root, "sql", "schema.sql")) + " USE GALNO; DELETE FROM tZE_AnlyOlapAmoObjects;");
+            Sql("USE OTHER; " + Schema + " USE GALNO; DELETE FROM tZE_AnlyOlapAmoObjects;");
             Assert.Equal("ZE_MAKECOMMUNICATION\nZE_ENDCREATING\n", Run(server, "SALES", "OTHER", "galno", "ZE_STARTCREATING"));
 
             // A caption that is NULL gives No_translation.
@@ -177,7 +178,7 @@ namespace GalnoTro.Tests
         {
             Sql("DELETE FROM tZE_AnlyOlapAmoObjects");
             Assert.Equal("ZE_MAKECOMMUNICATION\nZE_ERROR_CONN_OLAPDEFINITION\n", Run("ZE_STARTCREATING"));
-            Sql(File.ReadAllText(Path.Combine(Root, "sql", "schema.sql")) + "UPDATE tZE_AnlyParameters SET acOLAPProcessCustom = '1';");
+            Sql(Schema + "UPDATE tZE_AnlyParameters SET acOLAPProcessCustom = '1';");
             Assert.Equal("ZE_MAKECOMMUNICATION\nZE_ENDCREATING\nZE_DELETE_CUBES_OK\n", Run("ZE_STARTCREATING", "ZE_DELETE_CUBES"));
             Assert.Empty(Directory.GetFiles(server));
         }
