@@ -337,25 +337,25 @@ namespace GalnoTro
             // Every call opens a new AMO Server connection, and callers close it through the
             // returned database's Parent. null means no database with that name exists, and the
             // connection is then closed here.
-            Microsoft.AnalysisServices.Server ziceSrvr = new Microsoft.AnalysisServices.Server();
-            ziceSrvr.Connect("Data Source=" + vServerAna);
+            Microsoft.AnalysisServices.Server theServer = new Microsoft.AnalysisServices.Server();
+            theServer.Connect("Data Source=" + vServerAna);
 
-            if (ziceSrvr.Databases.IndexOf(vDataBaseAna) != -1)
+            if (theServer.Databases.IndexOf(vDataBaseAna) != -1)
             {
-                Database oDatabase = ziceSrvr.Databases.FindByName(vDataBaseAna);
+                Database oDatabase = theServer.Databases.FindByName(vDataBaseAna);
                 if (oDatabase != null)
                 {
                     return oDatabase;
                 }
                 else
                 {
-                    ziceSrvr.Disconnect();
+                    theServer.Disconnect();
                     return null;
                 }
             }
             else
             {
-                ziceSrvr.Disconnect();
+                theServer.Disconnect();
                 return null;
             }
         }
@@ -363,8 +363,8 @@ namespace GalnoTro
         void BuildDataBase()
         {
             OracleCommand myCmd;
-            byte[] agentData;
-            int    agentExists;
+            byte[] templateData;
+            int    templateCount;
             MemoryStream ms;
             XmlDocument docParam;
             string xmlDef;
@@ -393,9 +393,9 @@ namespace GalnoTro
                 {
                     myCmd = new OracleCommand("SELECT COUNT(anCode) AS Nmb FROM tZE_AnlyOlapAmoObjects", vOraConn);
                     myCmd.Prepare();
-                    agentExists = Convert.ToInt32(myCmd.ExecuteScalar());
+                    templateCount = Convert.ToInt32(myCmd.ExecuteScalar());
 
-                    if (agentExists > 0)
+                    if (templateCount > 0)
                     {
                         if (ConnectA(false))
                         {
@@ -404,39 +404,39 @@ namespace GalnoTro
                                 myCmd = null;
 
                                 // If no row has this name, ExecuteScalar returns null and
-                                // agentData.Length throws. The outer catch reports this, and
+                                // templateData.Length throws. The outer catch reports this, and
                                 // ZE_ENDCREATING is still posted.
                                 myCmd = new OracleCommand("SELECT acDataBaseData FROM tZE_AnlyOlapAmoObjects WHERE acDataBaseName=:datab", vOraConn);
                                 myCmd.Parameters.Add(":datab", "ZenrilinOlapDefaultMSORA");
                                 myCmd.Prepare(); 
 
-                                agentData = (byte[])myCmd.ExecuteScalar();
+                                templateData = (byte[])myCmd.ExecuteScalar();
 
                                 ms = new MemoryStream();
-                                ms.Write(agentData, 0, agentData.Length);
+                                ms.Write(templateData, 0, templateData.Length);
 
-                                XmlDocument doc1 = new XmlDocument();
+                                XmlDocument docTemplate = new XmlDocument();
                                 // With a null resolver, external DTDs and entities are not fetched
                                 // while the template is parsed.
-                                doc1.XmlResolver = null;
+                                docTemplate.XmlResolver = null;
 
                                 XmlDocument doc2 = new XmlDocument();
                                 doc2.XmlResolver = null;
 
                                 ms.Position = 0;
-                                doc1.Load(ms);
+                                docTemplate.Load(ms);
                                 ms.Close();
 
                                 string defaultName = "ZenrilinOlapDefaultMSORA";
 
-                                xmlDef = doc1.OuterXml;
+                                xmlDef = docTemplate.OuterXml;
 
-                                string xName = "TELBEVIADEMO55";
+                                string templateSchemaName = "TELBEVIADEMO55";
                                 // The template schema name and the template database name are
                                 // replaced before the captions below. A caption inserted later is
                                 // therefore never rewritten by these replacements.
-                                xmlDef = xmlDef.Replace(xName + "_", vDataBaseSQL + "_");
-                                xmlDef = xmlDef.Replace(xName, vDataBaseSQL);
+                                xmlDef = xmlDef.Replace(templateSchemaName + "_", vDataBaseSQL + "_");
+                                xmlDef = xmlDef.Replace(templateSchemaName, vDataBaseSQL);
 
 
                                 xmlDef = xmlDef.Replace(defaultName, vDataBaseAna);
@@ -529,10 +529,10 @@ namespace GalnoTro
                                 // XPath needs a prefix bound to it. "t" is only a local alias.
                                 nsmgr.AddNamespace("t", "http://schemas.microsoft.com/analysisservices/2003/engine");
 
-                                nodeDatabaseID = doc1.SelectSingleNode("/t:Create", nsmgr).LastChild.LastChild;
+                                nodeDatabaseID = docTemplate.SelectSingleNode("/t:Create", nsmgr).LastChild.LastChild;
                                 nodeDatabaseID.SelectSingleNode("t:ID", nsmgr).InnerText = vDataBaseAna;
 
-                                nodeDatabaseName = doc1.SelectSingleNode("/t:Create", nsmgr).LastChild.LastChild;
+                                nodeDatabaseName = docTemplate.SelectSingleNode("/t:Create", nsmgr).LastChild.LastChild;
                                 nodeDatabaseName.SelectSingleNode("t:Name", nsmgr).InnerText = vDataBaseAna;
 
                                 // The path assumes the Database element is the last child of the
@@ -1018,8 +1018,8 @@ namespace GalnoTro
             // lpData is marshaled as an ANSI string, so its length is counted in the same
             // Encoding.Default bytes. cbData adds one byte for the terminating null, so "abc"
             // gives cbData 4.
-            byte[] sarr = System.Text.Encoding.Default.GetBytes(errText); 
-            int len = sarr.Length;
+            byte[] errBytes = System.Text.Encoding.Default.GetBytes(errText); 
+            int len = errBytes.Length;
 
             COPYDATASTRUCT cds;
 
@@ -1044,7 +1044,6 @@ namespace GalnoTro
             AdomdCommand myOlapCommand4;
             AdomdCommand myOlapCommand5;
             AdomdCommand myOlapCommand6;
-            AdomdCommand myOlapCommand33;
 
             // With custom processing on, the template cubes are kept and no roles are restored
             // here. Success is reported straight away.
@@ -1096,9 +1095,9 @@ namespace GalnoTro
 
 
                         xmlAnalysisDC = "<Delete xmlns=\"http://schemas.microsoft.com/analysisservices/2003/engine\"><Object><DatabaseID>" + vDataBaseAna + "</DatabaseID><CubeID>PurchaseS</CubeID></Object></Delete>";
-                        myOlapCommand33 = new AdomdCommand(xmlAnalysisDC, vADOMDconn);
-                        myOlapCommand33.CommandType = System.Data.CommandType.Text;
-                        myOlapCommand33.ExecuteNonQuery();
+                        myOlapCommand4 = new AdomdCommand(xmlAnalysisDC, vADOMDconn);
+                        myOlapCommand4.CommandType = System.Data.CommandType.Text;
+                        myOlapCommand4.ExecuteNonQuery();
 
 
 
@@ -1403,9 +1402,9 @@ namespace GalnoTro
                                 // table column. Any other binding type makes the cast throw, which
                                 // ends the refresh, and ProcessDataBase reports it as a processing
                                 // error.
-                                Microsoft.AnalysisServices.DataItem cType = cHier.Hierarchy.Levels[lvlId].SourceAttribute.NameColumn;
-                                columnTableName = ((Microsoft.AnalysisServices.ColumnBinding)cType.Source).TableID;
-                                columnName = ((Microsoft.AnalysisServices.ColumnBinding)cType.Source).ColumnID;
+                                Microsoft.AnalysisServices.DataItem nameColumn = cHier.Hierarchy.Levels[lvlId].SourceAttribute.NameColumn;
+                                columnTableName = ((Microsoft.AnalysisServices.ColumnBinding)nameColumn.Source).TableID;
+                                columnName = ((Microsoft.AnalysisServices.ColumnBinding)nameColumn.Source).ColumnID;
 
                                 // Ids are MAX+1, queried before each insert. One row is written
                                 // per level of every hierarchy in every cube dimension of every
@@ -1414,24 +1413,24 @@ namespace GalnoTro
 
                                 int nextId = Convert.ToInt32(myOraCommand.ExecuteScalar());
 
-                                OracleCommand test = new OracleCommand("INSERT INTO tZE_AnlyOlapCustObjects " +
+                                OracleCommand myInsertCommand = new OracleCommand("INSERT INTO tZE_AnlyOlapCustObjects " +
                                                            " (anId, acDataBaseName, acCubeName, acDimensionID, acDimensionName, acLevelName, acLevelSource, acTableName, acColumnName)" +
                                                             " VALUES " +
                                                            " (:cId, :cDbName, :cCbName, :cDimId, :cDimName, :cLevelName, :cLevelSource, :cTableName, :cColumnName)", vOraConn);
                                 // Binding is positional here too, so the order of these Add calls
                                 // must follow the column order in VALUES.
-                                test.Parameters.Add(":cId", nextId);
+                                myInsertCommand.Parameters.Add(":cId", nextId);
                                 
-                                test.Parameters.Add(":cDbName", myDatabase.Name);
-                                test.Parameters.Add(":cCbName", aCube.Name);
-                                test.Parameters.Add(":cDimId", cHier.Parent.ID);
-                                test.Parameters.Add(":cDimName", cHier.Parent.Name);
-                                test.Parameters.Add(":cLevelName", cHier.Hierarchy.Levels[lvlId].Name);
-                                test.Parameters.Add(":cLevelSource", cHier.Hierarchy.Levels[lvlId].SourceAttribute.ToString());
-                                test.Parameters.Add(":cTableName", columnTableName);
-                                test.Parameters.Add(":cColumnName", columnName);
+                                myInsertCommand.Parameters.Add(":cDbName", myDatabase.Name);
+                                myInsertCommand.Parameters.Add(":cCbName", aCube.Name);
+                                myInsertCommand.Parameters.Add(":cDimId", cHier.Parent.ID);
+                                myInsertCommand.Parameters.Add(":cDimName", cHier.Parent.Name);
+                                myInsertCommand.Parameters.Add(":cLevelName", cHier.Hierarchy.Levels[lvlId].Name);
+                                myInsertCommand.Parameters.Add(":cLevelSource", cHier.Hierarchy.Levels[lvlId].SourceAttribute.ToString());
+                                myInsertCommand.Parameters.Add(":cTableName", columnTableName);
+                                myInsertCommand.Parameters.Add(":cColumnName", columnName);
 
-                                test.ExecuteNonQuery();
+                                myInsertCommand.ExecuteNonQuery();
                             }
                         }
                     }
