@@ -181,7 +181,7 @@ namespace GalnoTro
             }
             else if (m.Msg == ZE_CHECK_ADOMD_FRAMEWORK)
             {
-                if (!CheckForAMOMDInstalled()) PostThreadMessage(threadHandle, ZE_ADOMD_FRAMEWORK_ERROR, 0, 0);
+                if (!CheckForADOMDInstalled()) PostThreadMessage(threadHandle, ZE_ADOMD_FRAMEWORK_ERROR, 0, 0);
                 else PostThreadMessage(threadHandle, ZE_ADOMD_FRAMEWORK_OK, 0, 0);
             }
             else if (m.Msg == ZE_STARTCREATING)
@@ -683,7 +683,7 @@ namespace GalnoTro
 
                                 if (aCubePermission != null)
                                 {
-                                    schemaObject.myListCubePermissionColletion.Add(aCube.Name, aCubePermission);
+                                    schemaObject.myListCubePermissionCollection.Add(aCube.Name, aCubePermission);
                                 }
 
                                 foreach (Microsoft.AnalysisServices.CubeDimension onDimension in aCube.Dimensions)
@@ -696,7 +696,7 @@ namespace GalnoTro
                                     if (aDimensionPermission != null)
                                     {
                                         UserDimensionPermission aUserDimensionPermission = new UserDimensionPermission();
-                                        aUserDimensionPermission.MyCubeNameName = aCube.Name;
+                                        aUserDimensionPermission.MyCubeName = aCube.Name;
                                         aUserDimensionPermission.MyDimensionName = onDimension.Name;
                                         aUserDimensionPermission.MyDimensionPermission = aDimensionPermission;
 
@@ -789,9 +789,9 @@ namespace GalnoTro
                             {
                                // Cube permissions are matched by cube name, so a cube whose name
                                // differs in the rebuilt database gets no saved permission.
-                               if (roleList[i].myListCubePermissionColletion.ContainsKey(aCube.Name))
+                               if (roleList[i].myListCubePermissionCollection.ContainsKey(aCube.Name))
                                 {
-                                    Microsoft.AnalysisServices.CubePermission tmpCubePermission = roleList[i].myListCubePermissionColletion[aCube.Name].Clone();
+                                    Microsoft.AnalysisServices.CubePermission tmpCubePermission = roleList[i].myListCubePermissionCollection[aCube.Name].Clone();
 
                                     tmpCubePermission.RoleID = roleList[i].MyRoleId;
 
@@ -806,7 +806,7 @@ namespace GalnoTro
                                         // The match uses the cube name and cube-dimension name
                                         // recorded in SaveSecurityCollection. A dimension used by
                                         // several cubes gets the permission from the first of them.
-                                        if ((roleList[i].myListDimensionPermission[k].MyCubeNameName == aCube.Name) &&
+                                        if ((roleList[i].myListDimensionPermission[k].MyCubeName == aCube.Name) &&
                                             (roleList[i].myListDimensionPermission[k].MyDimensionName == aDimension.Name) &&
                                             (aDimension.Dimension.DimensionPermissions.FindByRole(aRole.ID) == null))
                                         {
@@ -988,7 +988,7 @@ namespace GalnoTro
             return true;
         }
 
-        bool CheckForAMOMDInstalled()
+        bool CheckForADOMDInstalled()
         {
             return true;
 

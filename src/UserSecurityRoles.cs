@@ -16,7 +16,7 @@ namespace GalnoTro
         public DatabasePermission MyDatabasePermission;
         public bool MyAdminister;
         public DataSourcePermission MyDataSourcePermission;
-        public Dictionary<string, CubePermission> myListCubePermissionColletion = new Dictionary<string, CubePermission>();
+        public Dictionary<string, CubePermission> myListCubePermissionCollection = new Dictionary<string, CubePermission>();
         public List<UserDimensionPermission> myListDimensionPermission = new List<UserDimensionPermission>();
     }
 
@@ -25,7 +25,7 @@ namespace GalnoTro
     /// </summary>
     public class UserDimensionPermission
     {
-        public string MyCubeNameName;
+        public string MyCubeName;
         public string MyDimensionName;
         public DimensionPermission MyDimensionPermission;
     }
