@@ -401,8 +401,6 @@ namespace GalnoTro
                         {
                             try
                             {
-                                myCmd = null;
-
                                 // If no row has this name, ExecuteScalar returns null and
                                 // templateData.Length throws. The outer catch reports this, and
                                 // ZE_ENDCREATING is still posted.
@@ -420,8 +418,8 @@ namespace GalnoTro
                                 // while the template is parsed.
                                 docTemplate.XmlResolver = null;
 
-                                XmlDocument doc2 = new XmlDocument();
-                                doc2.XmlResolver = null;
+                                docParam = new XmlDocument();
+                                docParam.XmlResolver = null;
 
                                 ms.Position = 0;
                                 docTemplate.Load(ms);
@@ -521,7 +519,6 @@ namespace GalnoTro
                                 variableValue = GetVarValue("dmPlan");
                                 xmlDef = xmlDef.Replace("dmPlan", variableValue);
 
-                                docParam = doc2;
                                 docParam.LoadXml(xmlDef);
 
                                 nsmgr = new XmlNamespaceManager(docParam.NameTable);
@@ -541,8 +538,6 @@ namespace GalnoTro
                                 nodeDatabase = docParam.SelectSingleNode("/t:Create", nsmgr).LastChild.LastChild;
                                 nodeDataSources = nodeDatabase.SelectSingleNode("t:DataSources", nsmgr);
                                 nodeDataSource = nodeDataSources.SelectSingleNode("t:DataSource", nsmgr);
-                                nodeDataSource.SelectSingleNode("t:ID", nsmgr);
-                                nodeDataSource.SelectSingleNode("t:Name", nsmgr);
 
                                 // This must run before the Delete below, while the old database
                                 // still exists. It captures the old data-source connection string
@@ -1013,24 +1008,21 @@ namespace GalnoTro
 
         void SendErrorMessage(String errText)
         {
-            int i = 0;
-
             // lpData is marshaled as an ANSI string, so its length is counted in the same
             // Encoding.Default bytes. cbData adds one byte for the terminating null, so "abc"
             // gives cbData 4.
             byte[] errBytes = System.Text.Encoding.Default.GetBytes(errText); 
-            int len = errBytes.Length;
 
             COPYDATASTRUCT cds;
 
             // dwData is 100 for every message sent here, and all of them are error texts.
             cds.dwData = (IntPtr)100;
             cds.lpData = errText;
-            cds.cbData = len + 1;
+            cds.cbData = errBytes.Length + 1;
 
             // SendMessage blocks until the receiving window has handled WM_COPYDATA, which keeps
             // the marshaled string valid while the receiver reads it.
-            i = SendMessage(windowHandle, WM_COPYDATA, 0, ref cds); 
+            SendMessage(windowHandle, WM_COPYDATA, 0, ref cds); 
         }
 
         void DeleteCubes()
