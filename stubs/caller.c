@@ -82,10 +82,10 @@ int main(int argc, char **argv)
             const char *name = "unknown";
             for (size_t i = 0; i < NAMES; i++) if (names[i].msg == msg) name = names[i].name;
             printf("%s\n", name);
-            if (msg == 41248)
+            if (msg == number("ZE_MAKECOMMUNICATION"))
             {
                 for (int i = split + 1; i < argc; i++) post(dpy, atom, (Window)l, number(argv[i]));
-                post(dpy, atom, (Window)l, 16);
+                post(dpy, atom, (Window)l, number("WM_CLOSE"));
             }
         }
         else if (sscanf(line, "copydata %ld %ld %ld %zu", &a, &w, &l, &len) == 4)
