@@ -64,7 +64,7 @@ namespace GalnoTro
         string  vSQLServerVersion;
 
         /// <summary>
-        /// Set after the first ALTER SESSION succeeds.
+        /// Set after the ALTER SESSION of the current session succeeds.
         /// </summary>
         bool   vOraSchemaChanged = false;
 
@@ -755,15 +755,15 @@ namespace GalnoTro
 
                         if (roleList[i].MyDatabasePermission != null)
                         {
-                            Microsoft.AnalysisServices.DatabasePermission aDatabasePermissionFix = roleList[i].MyDatabasePermission.Clone();
+                            Microsoft.AnalysisServices.DatabasePermission tmpDatabasePermission = roleList[i].MyDatabasePermission.Clone();
 
                             // The saved permission object still belongs to the dropped database,
                             // so a copy of it is attached to the new parent, its RoleID set to the
                             // recreated role's ID.
-                            aDatabasePermissionFix.RoleID = roleList[i].MyRoleId;
+                            tmpDatabasePermission.RoleID = roleList[i].MyRoleId;
 
-                            myDatabase.DatabasePermissions.Add(aDatabasePermissionFix);
-                            aDatabasePermissionFix.Update();
+                            myDatabase.DatabasePermissions.Add(tmpDatabasePermission);
+                            tmpDatabasePermission.Update();
                         }
 
                         if (!roleList[i].MyAdminister)
@@ -991,19 +991,19 @@ namespace GalnoTro
 
         bool CustomProcess()
         {
-            string tmpOLAPCustomModell = "0";
+            string tmpOLAPCustomModel = "0";
 
             if (ConnectSQL())
             {
                 OracleCommand myCmd = new OracleCommand("SELECT NVL(acOLAPProcessCustom, '0') acOLAPProcessCustom FROM tZE_AnlyParameters", vOraConn);
                 myCmd.Prepare();
 
-                tmpOLAPCustomModell = Convert.ToString(myCmd.ExecuteScalar());
+                tmpOLAPCustomModel = Convert.ToString(myCmd.ExecuteScalar());
             }
 
             // Only "1" selects custom processing. NULL becomes '0' through NVL, an empty table
             // gives "", and a failed connection keeps "0".
-            return tmpOLAPCustomModell == "1";
+            return tmpOLAPCustomModel == "1";
         }
 
         void SendErrorMessage(String errText)
